@@ -548,7 +548,7 @@ public partial class MainWindow : Window
         var due = Long(task, "dueAt") is { } value
             ? (DateTime?)DateTimeOffset.FromUnixTimeMilliseconds(value).LocalDateTime.Date
             : null;
-        var editor = new TaskEditWindow(task["title"]?.ToString(), task["description"]?.ToString(), task["priority"]?.ToString(), due, CategoryName(task["categoryId"]?.ToString()), TagNames(id), ActiveChildren(id).Select(child => child["title"]?.ToString() ?? "Untitled subtask").ToList(), isCompleted: IsDone(task), timeBlocks: ActiveTimeBlocks(), timeBlockId: task["timeBlockId"]?.ToString()) { Owner = this };
+        var editor = new TaskEditWindow(task["title"]?.ToString(), task["description"]?.ToString(), task["priority"]?.ToString(), due, CategoryName(task["categoryId"]?.ToString()), TagNames(id), ActiveChildren(id).Select(child => child["title"]?.ToString() ?? "Untitled subtask").ToList(), completed: IsDone(task), timeBlocks: ActiveTimeBlocks(), timeBlockId: task["timeBlockId"]?.ToString()) { Owner = this };
         if (editor.ShowDialog() != true) return;
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (editor.DeleteRequested)
