@@ -15,10 +15,8 @@ public sealed class SyncServiceFixture : IDisposable
 
     public SyncServiceFixture()
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "SyncServer.dll"), "--urls", "http://127.0.0.1:0", "--ReleaseFile", ReleaseFile })
-            start.ArgumentList.Add(argument);
-        _server = Process.Start(start)!;
+        var arguments = new[] { Path.Combine(AppContext.BaseDirectory, "SyncServer.dll"), "--urls", "http://127.0.0.1:0", "--ReleaseFile", ReleaseFile };
+        _server = Process.Start(new ProcessStartInfo("dotnet", arguments) { RedirectStandardOutput = true })!;
         string? line;
         while ((line = _server.StandardOutput.ReadLine()) is not null && !line.Contains("Now listening on: ")) { }
         if (line is null) throw new InvalidOperationException("The sync service stand-in did not start.");
