@@ -756,8 +756,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Polls every three seconds for at most 100 attempts, about five minutes, and stops silently
-    /// when cancelled or when the attempts run out. Only errors whose message contains "expired"
-    /// are caught here; any other exception ends the task unobserved, since the caller discards it.
+    /// when cancelled or when the attempts run out. An error whose message contains "expired" ends
+    /// polling; any other error is shown and the next attempt polls again.
     /// </summary>
     async Task PollPairingAsync(string id, CancellationToken ct)
     {
@@ -798,6 +798,10 @@ public partial class MainWindow : Window
                 Dispatcher.Invoke(() => PairStatusText.Text = "Pairing expired. Create a new code.");
                 return;
             }
+            catch (Exception ex)
+            {
+                Dispatcher.Invoke(() => PairStatusText.Text = $"Pairing issue: {ex.Message}");
+            }
         }
     }
 
@@ -827,7 +831,9 @@ public partial class MainWindow : Window
             var response = await _api.GetSnapshotAsync(_local.DeviceToken!);
             if (response["snapshot"] is not JsonObject envelope)
             {
-                _backup = EmptyBackup();
+                // With no remote snapshot, local edits that never reached the server are kept and
+                // pushed below.
+                _backup = _hasUnpushedChanges && _backup is not null ? _backup : EmptyBackup();
                 _local.Revision = 0;
             }
             else
