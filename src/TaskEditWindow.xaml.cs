@@ -35,7 +35,7 @@ public partial class TaskEditWindow : Window
   /// <summary>
   /// Subtasks keep duplicates; only blank lines are dropped.
   /// </summary>
-  public IReadOnlyList<string> Subtasks => SplitDistinctLines(SubtasksBox.Text);
+  public IReadOnlyList<string> Subtasks => SplitLines(SubtasksBox.Text);
   public DateTime? DueDate => _selectedDueDate?.Date;
   public bool Completed => CompletedBox.IsChecked == true;
   public bool DeleteRequested { get; private set; }
@@ -106,7 +106,7 @@ public partial class TaskEditWindow : Window
       .Distinct(StringComparer.OrdinalIgnoreCase)
       .ToArray();
 
-  private static IReadOnlyList<string> SplitDistinctLines(string value) =>
+  private static IReadOnlyList<string> SplitLines(string value) =>
     value.Replace("\r", "")
       .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
       .Where(item => item.Length > 0)
