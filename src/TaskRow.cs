@@ -42,5 +42,5 @@ public sealed class TaskRow : INotifyPropertyChanged
     public string ParentTaskId { get; init; } = "";
     public Visibility FocusVisibility { get; init; } = Visibility.Collapsed;
     public event PropertyChangedEventHandler? PropertyChanged;
-    private void OnChanged([CallerMemberName] string? n = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
+    private void OnChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }
