@@ -1087,7 +1087,7 @@ public partial class MainWindow : Window
         // All links for the task are removed first, walking backwards so removals do not shift
         // unvisited indexes, then rebuilt from the given names.
         for (var index = TaskTags.Count - 1; index >= 0; index--)
-            if (TaskTags[index] is JsonObject child && child["taskId"]?.ToString() == taskId) TaskTags.RemoveAt(index);
+            if (TaskTags[index] is JsonObject link && link["taskId"]?.ToString() == taskId) TaskTags.RemoveAt(index);
         foreach (var name in names)
         {
             // Tags match on their lower-cased name, so "Home" and "home" share one tag; the first
