@@ -265,8 +265,7 @@ public partial class MainWindow : Window
     async void RoutineStart_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string routineId } || FindRoutine(routineId) is not { } routine) return;
-        var now = DateTimeOffset.UtcNow;
-        var nowMillis = now.ToUnixTimeMilliseconds();
+        var nowMillis = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var taskId = Guid.NewGuid().ToString();
         Tasks.Add(new JsonObject
         {
