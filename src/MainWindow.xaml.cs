@@ -409,7 +409,7 @@ public partial class MainWindow : Window
                 {
                     Id = id,
                     Name = (device["name"]?.ToString() ?? "Taskly device") + (current ? " · This PC" : ""),
-                    Meta = DeviceTitle(device["platform"]?.ToString()) + " · " + DeviceLastSeen(ParseDeviceLong(device["last_seen_at"])),
+                    Meta = PlatformTitle(device["platform"]?.ToString()) + " · " + DeviceLastSeen(ParseDeviceLong(device["last_seen_at"])),
                     RevokeVisibility = current ? Visibility.Collapsed : Visibility.Visible
                 });
             }
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Only the first letter is upper-cased: "android" becomes "Android".
     /// </summary>
-    static string DeviceTitle(string? value) => string.IsNullOrWhiteSpace(value) ? "Unknown" : char.ToUpperInvariant(value[0]) + value[1..];
+    static string PlatformTitle(string? value) => string.IsNullOrWhiteSpace(value) ? "Unknown" : char.ToUpperInvariant(value[0]) + value[1..];
 
     static string DeviceLastSeen(long value)
     {
